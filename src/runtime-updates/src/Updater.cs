@@ -38,7 +38,7 @@ public class TimedClient : WebClient
 
 public class Updater
 {
-    public const string Site = "http://m1.release-mirror.example:25726/";
+    public static readonly string Site = Environment.GetEnvironmentVariable("OUTCAST_MIRROR") ?? "http://m1.release-mirror.example:25726/";
     public readonly string Root;
 
     public Updater(string root)
