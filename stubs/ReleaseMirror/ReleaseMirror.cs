@@ -45,11 +45,12 @@ public static class ReleaseMirror
         }
         byte[] release = zip.ToArray();
         string[] parts = new string[3];
+        int step = release.Length / parts.Length + 1;
         Dictionary<string, byte[]> served = new Dictionary<string, byte[]>();
         for (int n = 0; n < parts.Length; n++)
         {
             parts[n] = "pc-" + revision + "-" + (n + 1) + ".bin";
-            served["/" + parts[n]] = release.Skip(n * (release.Length / parts.Length + 1)).Take(release.Length / parts.Length + 1).ToArray();
+            served["/" + parts[n]] = release.Skip(n * step).Take(step).ToArray();
         }
         served["/pc-release.json"] = Envelope(new JavaScriptSerializer().Serialize(new { revision, version = args[1], size = release.LongLength, sha256 = Hash(release), parts }));
 
