@@ -99,7 +99,7 @@ public class Updater
     {
         using (TimedClient downloader = new TimedClient())
         {
-            byte[] data = await downloader.DownloadDataTaskAsync(Site + "pc-release.json?t=" + DateTime.UtcNow.Ticks);
+            byte[] data = await Task.Run(() => downloader.DownloadData(Site + "pc-release.json?t=" + DateTime.UtcNow.Ticks));
             return Updater.Parse(data);
         }
     }
@@ -150,7 +150,7 @@ public class Updater
                     CancellationTokenRegistration abort = cancel.Register(() => request.Abort());
                     try
                     {
-                        using (HttpWebResponse response = (HttpWebResponse)await request.GetResponseAsync())
+                        using (HttpWebResponse response = (HttpWebResponse)await Task.Run(() => request.GetResponse()))
                         using (Stream body = response.GetResponseStream())
                         {
                             byte[] buffer = new byte[81920];
