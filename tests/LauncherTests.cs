@@ -140,6 +140,7 @@ public class LauncherTests : IDisposable
             });
             Assert.Equal("Установлена: 1.2.0", Field<Label>(f, "version").Text);
             Assert.Equal(2, new Updater(root).Revision);
+            Assert.Single(Directory.GetDirectories(root, "release-*"));
         }
     }
 

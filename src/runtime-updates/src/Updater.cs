@@ -206,6 +206,8 @@ public class Updater
             string pointer = Path.Combine(Root, "current.txt"), next = pointer + ".new";
             File.WriteAllText(next, folder);
             if (File.Exists(pointer)) File.Replace(next, pointer, null); else File.Move(next, pointer);
+            foreach (string old in Directory.GetDirectories(Root, "release-*"))
+                if (Path.GetFileName(old) != folder) try { Directory.Delete(old, true); } catch { }
             progress(100, "Версия " + info.version + " установлена. Можно играть.");
         }
         finally
