@@ -46,10 +46,10 @@ public class LauncherTests : IDisposable
 
     private static void Run(Func<Task> job) { Task.Run(job).GetAwaiter().GetResult(); }
 
-    private static ReleaseInfo Install(Updater u)
+    private static ReleaseInfo Install(Updater updater)
     {
         ReleaseInfo release = null;
-        Run(async () => { release = await u.Check(); await u.Install(release, (p, t) => { }, CancellationToken.None); });
+        Run(async () => { release = await updater.Check(); await updater.Install(release, (p, t) => { }, CancellationToken.None); });
         return release;
     }
 
@@ -147,14 +147,14 @@ public class LauncherTests : IDisposable
     [Fact]
     public void ABadPackageKeepsTheInstalledVersionAndLeavesNoFiles()
     {
-        Updater u = new Updater(root);
+        Updater updater = new Updater(root);
         WithMirror(1, () =>
         {
-            ReleaseInfo release = Install(u);
-            string installed = u.Current;
+            ReleaseInfo release = Install(updater);
+            string installed = updater.Current;
             release.sha256 = new string('0', 64);
-            Assert.Equal("Пакет загружен не полностью или повреждён.", Assert.Throws<IOException>(() => Run(() => u.Install(release, (p, t) => { }, CancellationToken.None))).Message);
-            Assert.Equal(installed, u.Current);
+            Assert.Equal("Пакет загружен не полностью или повреждён.", Assert.Throws<IOException>(() => Run(() => updater.Install(release, (p, t) => { }, CancellationToken.None))).Message);
+            Assert.Equal(installed, updater.Current);
         });
         Assert.Empty(Directory.GetFileSystemEntries(root, "download-*"));
         Assert.Empty(Directory.GetFileSystemEntries(root, "staging-*"));
@@ -181,17 +181,17 @@ public class LauncherTests : IDisposable
     [Fact]
     public void VerifyFindsAChangedFileAndRefusesAWrongList()
     {
-        Updater u = new Updater(root);
-        WithMirror(1, () => Install(u));
+        Updater updater = new Updater(root);
+        WithMirror(1, () => Install(updater));
         using (Form f = Window(true))
         {
             Click(f, "verify"); Until(f, "Файлы в порядке.");
-            File.AppendAllText(Path.Combine(u.Current, "game", "OutcastRP.pck"), "changed");
+            File.AppendAllText(Path.Combine(updater.Current, "game", "OutcastRP.pck"), "changed");
             Click(f, "verify"); Until(f, "Повреждён файл: game/OutcastRP.pck Нажми «Переустановить».");
         }
-        string list = Path.Combine(u.Current, "checksums.txt");
+        string list = Path.Combine(updater.Current, "checksums.txt");
         File.WriteAllText(list, File.ReadAllText(list).Replace("game/OutcastRP.pck", "game/../OutcastRP.pck"));
-        Assert.Equal("Некорректный список файлов.", Assert.Throws<IOException>(() => Updater.Verify(u.Current)).Message);
+        Assert.Equal("Некорректный список файлов.", Assert.Throws<IOException>(() => Updater.Verify(updater.Current)).Message);
     }
 
     [Fact]

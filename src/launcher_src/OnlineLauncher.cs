@@ -8,7 +8,7 @@ using System.Windows.Forms;
 
 internal class OnlineLauncher : Form
 {
-    private readonly Updater u;
+    private readonly Updater updater;
     private Label status, version;
     private Button play, install, check, verify, cancel;
     private ComboBox mode;
@@ -20,7 +20,7 @@ internal class OnlineLauncher : Form
 
     public OnlineLauncher(bool preview)
     {
-        u = new Updater(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OutcastRP"));
+        updater = new Updater(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OutcastRP"));
         Text = "OUTCAST RP — Установка и обновления";
         ClientSize = new Size(850, 610);
         FormBorderStyle = FormBorderStyle.FixedSingle;
@@ -33,54 +33,54 @@ internal class OnlineLauncher : Form
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); }
         catch { }
 
-        L("OUTCAST RP", 40, 30, 760, 75, 36).Font = new Font("Segoe UI", 36, FontStyle.Bold);
-        L("Твой город. Твои правила.", 44, 119, 760, 44, 24);
-        L("Установи игру и получай новые версии через лаунчер.\nСохранения останутся на месте.", 46, 176, 740, 60, 13).ForeColor = Color.LightSteelBlue;
-        version = L("", 46, 245, 740, 28, 11);
+        AddLabel("OUTCAST RP", 40, 30, 760, 75, 36).Font = new Font("Segoe UI", 36, FontStyle.Bold);
+        AddLabel("Твой город. Твои правила.", 44, 119, 760, 44, 24);
+        AddLabel("Установи игру и получай новые версии через лаунчер.\nСохранения останутся на месте.", 46, 176, 740, 60, 13).ForeColor = Color.LightSteelBlue;
+        version = AddLabel("", 46, 245, 740, 28, 11);
         mode = new ComboBox { Left = 46, Top = 282, Width = 570, ForeColor = Color.Black, BackColor = Color.White, DropDownStyle = ComboBoxStyle.DropDownList };
         mode.Items.AddRange(new object[] { "Совместимость — для большинства ПК", "Высокая графика — Vulkan" });
         mode.SelectedIndex = 0;
         Controls.Add(mode);
-        install = B("УСТАНОВИТЬ", 46, 334, 310, 60);
+        install = AddButton("УСТАНОВИТЬ", 46, 334, 310, 60);
         install.BackColor = Color.FromArgb(245, 187, 48); install.ForeColor = Color.FromArgb(15, 19, 27);
         install.Click += async (s, e) => await Install();
-        play = B("ИГРАТЬ →", 374, 334, 240, 60); play.Click += async (s, e) => await Play();
-        check = B("Обновления", 46, 410, 170, 40); check.Click += async (s, e) => await Check();
-        verify = B("Проверить файлы", 228, 410, 190, 40); verify.Click += async (s, e) => await Verify();
-        cancel = B("Отмена", 430, 410, 184, 40); cancel.Enabled = false; cancel.Click += (s, e) => { if (ct != null) ct.Cancel(); };
+        play = AddButton("ИГРАТЬ →", 374, 334, 240, 60); play.Click += async (s, e) => await Play();
+        check = AddButton("Обновления", 46, 410, 170, 40); check.Click += async (s, e) => await Check();
+        verify = AddButton("Проверить файлы", 228, 410, 190, 40); verify.Click += async (s, e) => await Verify();
+        cancel = AddButton("Отмена", 430, 410, 184, 40); cancel.Enabled = false; cancel.Click += (s, e) => { if (ct != null) ct.Cancel(); };
         progress = new ProgressBar { Left = 46, Top = 472, Width = 750, Height = 12 };
         Controls.Add(progress);
-        status = L("Готово", 46, 498, 750, 44, 10); status.ForeColor = Color.LightSteelBlue;
-        B("Новости ↗", 46, 550, 170, 38).Click += (s, e) => Open("http://updates.example:25726/updates.html");
-        B("Belvanor ↗", 228, 550, 170, 38).Click += (s, e) => Open("https://www.studio.example/");
-        B("Папка игры", 410, 550, 204, 38).Click += (s, e) => Open(u.Root);
+        status = AddLabel("Готово", 46, 498, 750, 44, 10); status.ForeColor = Color.LightSteelBlue;
+        AddButton("Новости ↗", 46, 550, 170, 38).Click += (s, e) => Open("http://updates.example:25726/updates.html");
+        AddButton("Belvanor ↗", 228, 550, 170, 38).Click += (s, e) => Open("https://www.studio.example/");
+        AddButton("Папка игры", 410, 550, 204, 38).Click += (s, e) => Open(updater.Root);
         RefreshState();
         if (!preview) Shown += async (s, e) => await Check();
         FormClosing += (s, e) => { if (busy) { e.Cancel = true; status.Text = "Дождись завершения или нажми «Отмена» для загрузки."; } };
     }
 
-    private Label L(string t, int x, int y, int w, int h, int f)
+    private Label AddLabel(string text, int x, int y, int w, int h, int size)
     {
-        Label l = new Label { Text = t, Left = x, Top = y, Width = w, Height = h, Font = new Font("Segoe UI", f) };
+        Label l = new Label { Text = text, Left = x, Top = y, Width = w, Height = h, Font = new Font("Segoe UI", size) };
         Controls.Add(l); return l;
     }
-    private Button B(string t, int x, int y, int w, int h)
+    private Button AddButton(string text, int x, int y, int w, int h)
     {
-        Button b = new Button { Text = t, Left = x, Top = y, Width = w, Height = h, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(28, 38, 55), ForeColor = Color.White, Cursor = Cursors.Hand };
+        Button b = new Button { Text = text, Left = x, Top = y, Width = w, Height = h, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(28, 38, 55), ForeColor = Color.White, Cursor = Cursors.Hand };
         b.FlatAppearance.BorderSize = 0; Controls.Add(b); return b;
     }
     private bool Running { get { return game != null && !game.HasExited; } }
 
     private void RefreshState()
     {
-        bool installed = u.Current != null, playing = Running;
+        bool installed = updater.Current != null, playing = Running;
         play.Enabled = installed && !busy && !playing;
         install.Enabled = release != null && !busy && !playing;
         check.Enabled = !busy && !playing;
         verify.Enabled = installed && !busy && !playing;
         mode.Enabled = !busy && !playing;
-        install.Text = !installed ? "УСТАНОВИТЬ" : (release != null && release.revision > u.Revision ? "ОБНОВИТЬ" : "ПЕРЕУСТАНОВИТЬ");
-        version.Text = installed ? "Установлена: " + File.ReadAllText(Path.Combine(u.Current, "version.txt")) : "Игра ещё не установлена · Windows x64";
+        install.Text = !installed ? "УСТАНОВИТЬ" : (release != null && release.revision > updater.Revision ? "ОБНОВИТЬ" : "ПЕРЕУСТАНОВИТЬ");
+        version.Text = installed ? "Установлена: " + File.ReadAllText(Path.Combine(updater.Current, "version.txt")) : "Игра ещё не установлена · Windows x64";
     }
 
     private void Open(string url)
@@ -91,7 +91,7 @@ internal class OnlineLauncher : Form
 
     private void Log(Exception e)
     {
-        try { File.WriteAllText(Path.Combine(u.Root, "last-error.txt"), e.ToString()); }
+        try { File.WriteAllText(Path.Combine(updater.Root, "last-error.txt"), e.ToString()); }
         catch { }
     }
 
@@ -102,8 +102,8 @@ internal class OnlineLauncher : Form
         status.Text = "Проверяем новые версии…";
         try
         {
-            release = await u.Check();
-            status.Text = release.revision > u.Revision ? "Доступна версия " + release.version + " · загрузка " + (release.size / 1048576) + " МБ" : "Установлена актуальная версия. Можно играть.";
+            release = await updater.Check();
+            status.Text = release.revision > updater.Revision ? "Доступна версия " + release.version + " · загрузка " + (release.size / 1048576) + " МБ" : "Установлена актуальная версия. Можно играть.";
         }
         catch (Exception e)
         {
@@ -120,7 +120,7 @@ internal class OnlineLauncher : Form
         Action<int, string> report = (p, t) => { progress.Value = p; status.Text = t; };
         try
         {
-            await u.Install(release, report, ct.Token);
+            await updater.Install(release, report, ct.Token);
             try { Shortcut(); }
             catch { status.Text = "Игра установлена. Запускай её через этот лаунчер."; }
         }
@@ -134,9 +134,9 @@ internal class OnlineLauncher : Form
 
     private async Task<bool> Verify()
     {
-        if (busy || Running || u.Current == null) return false;
+        if (busy || Running || updater.Current == null) return false;
         busy = true; RefreshState(); status.Text = "Проверяем файлы…";
-        try { await Task.Run(new Action(() => Updater.Verify(u.Current))); status.Text = "Файлы в порядке."; return true; }
+        try { await Task.Run(new Action(() => Updater.Verify(updater.Current))); status.Text = "Файлы в порядке."; return true; }
         catch (Exception e) { status.Text = e.Message + " Нажми «Переустановить».";  return false; }
         finally { busy = false; RefreshState(); }
     }
@@ -146,7 +146,7 @@ internal class OnlineLauncher : Form
         if (!await Verify()) return;
         try
         {
-            string dir = Path.Combine(u.Current, "game");
+            string dir = Path.Combine(updater.Current, "game");
             game = new Process
             {
                 StartInfo = new ProcessStartInfo(Path.Combine(dir, "OutcastRuntime.exe"), "--main-pack \"" + Path.Combine(dir, "OutcastRP.pck") + "\" --rendering-method " + (mode.SelectedIndex == 0 ? "gl_compatibility" : "forward_plus"))
@@ -179,13 +179,13 @@ internal class OnlineLauncher : Form
 
     private void Shortcut()
     {
-        string self = Path.Combine(u.Root, "OutcastLauncher.exe");
+        string self = Path.Combine(updater.Root, "OutcastLauncher.exe");
         if (!Application.ExecutablePath.Equals(self, StringComparison.OrdinalIgnoreCase))
             File.Copy(Application.ExecutablePath, self, true);
         dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
         dynamic shortcut = shell.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "OUTCAST RP.lnk"));
         shortcut.TargetPath = self;
-        shortcut.WorkingDirectory = u.Root;
+        shortcut.WorkingDirectory = updater.Root;
         shortcut.Description = "OUTCAST RP — игра и обновления";
         shortcut.Save();
     }
