@@ -136,7 +136,7 @@ internal class OnlineLauncher : Form
     {
         if (busy || Running || updater.Current == null) return false;
         busy = true; RefreshState(); status.Text = "Проверяем файлы…";
-        try { await Task.Run(new Action(() => Updater.Verify(updater.Current))); status.Text = "Файлы в порядке."; return true; }
+        try { await Task.Run(() => Updater.Verify(updater.Current)); status.Text = "Файлы в порядке."; return true; }
         catch (Exception e) { status.Text = e.Message + " Нажми «Переустановить».";  return false; }
         finally { busy = false; RefreshState(); }
     }

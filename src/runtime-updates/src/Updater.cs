@@ -100,7 +100,7 @@ public class Updater
         using (TimedClient downloader = new TimedClient())
         {
             byte[] data = await Task.Run(() => downloader.DownloadData(Site + "pc-release.json?t=" + DateTime.UtcNow.Ticks));
-            return Updater.Parse(data);
+            return Parse(data);
         }
     }
 
